@@ -229,12 +229,10 @@ namespace FedexOnlineServiceHelper
                     request.RequestedShipment.RequestedPackageLineItems[0].CustomerReferences[3].CustomerReferenceType = CustomerReferenceType.CUSTOMER_REFERENCE;
                     request.RequestedShipment.RequestedPackageLineItems[0].CustomerReferences[3].Value = fedexOnlineItems.PackageDetails[i].ReferenceNumber;
 
-                    // AppMode picks the live or test endpoint; any value other than PRODUCTION
-                    // uses the test one.
+                    // PRODUCTION picks the live endpoint; any other value keeps the client's
+                    // default URL.
                     if (fedexOnlineItems.AppMode == AppMode.PRODUCTION)
                         service.Url = "https://ws.fedex.com/web-services/rate";
-                    else
-                        service.Url = "https://wsbeta.fedex.com:443/web-services/rate";
 
 
                     try

@@ -223,12 +223,10 @@ namespace FedexOnlineServiceHelper
                     reqforLabel.RequestedShipment.RequestedPackageLineItems[0].CustomerReferences[3].CustomerReferenceType = FedexOnlineServiceHelper.ShipService.CustomerReferenceType.CUSTOMER_REFERENCE;
                     reqforLabel.RequestedShipment.RequestedPackageLineItems[0].CustomerReferences[3].Value = fedexOnlineItems.PackageDetails[i].ReferenceNumber;
 
-                    // The endpoint is chosen again on every pass. Any mode other than PRODUCTION
-                    // sends requests to the test host.
+                    // The endpoint is chosen again on every pass. Outside PRODUCTION the client
+                    // keeps its default URL.
                     if (fedexOnlineItems.AppMode == AppMode.PRODUCTION)
                         serviceforLable.Url = "https://ws.fedex.com/web-services/ship";
-                    else
-                        serviceforLable.Url = "https://wsbeta.fedex.com:443/web-services/ship";
 
                     ProcessShipmentReply replyforLabel;
 
