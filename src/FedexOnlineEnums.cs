@@ -1,7 +1,7 @@
 namespace FedexOnlineServiceHelper
 {
     /// <summary>
-    /// Outcome of the last package handled by a ship or rate call.
+    /// Outcome of a ship or rate call: Failed once any package fails.
     /// </summary>
     public enum ShipStatus
     {

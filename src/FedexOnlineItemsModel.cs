@@ -48,8 +48,7 @@ namespace FedexOnlineServiceHelper
         
         public string OrderRef { get; set; }
         /// <summary>
-        /// Written by both services: Success or Failed after each package, so it reflects the last
-        /// package handled.
+        /// Written by the ship and rate calls: Failed once a package fails, otherwise Success.
         /// </summary>
         public ShipStatus ShipStatus { get; set; }
         

@@ -263,7 +263,10 @@ namespace FedexOnlineServiceHelper
                     if (reply.HighestSeverity == NotificationSeverityType.SUCCESS ||
                         (reply.HighestSeverity == NotificationSeverityType.WARNING))
                     {
-                        fedexOnlineItems.ShipStatus = ShipStatus.Success;
+                        // The first reply sets the status; after that only a failed package
+                        // changes it.
+                        if (i == 0)
+                            fedexOnlineItems.ShipStatus = ShipStatus.Success;
                         if (reply.RateReplyDetails != null)
                         {
                             foreach (RateReplyDetail rateReply in reply.RateReplyDetails)

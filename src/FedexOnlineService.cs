@@ -262,9 +262,10 @@ namespace FedexOnlineServiceHelper
                     // are still recorded. Any other severity marks the whole item as failed.
                     if (replyforLabel.HighestSeverity == ShipService.NotificationSeverityType.SUCCESS || replyforLabel.HighestSeverity == ShipService.NotificationSeverityType.WARNING)
                     {
-                        // ShipStatus belongs to the whole item, not to one package, so the reply
-                        // for the last package processed sets its final value.
-                        fedexOnlineItems.ShipStatus = ShipStatus.Success;
+                        // ShipStatus belongs to the whole item, not to one package: the first
+                        // reply sets it, and after that only a failed package changes it.
+                        if (i == 0)
+                            fedexOnlineItems.ShipStatus = ShipStatus.Success;
                         if (replyforLabel.CompletedShipmentDetail != null)
                         {
                             if (replyforLabel.CompletedShipmentDetail.CompletedPackageDetails != null)      // Package details 
@@ -332,6 +333,9 @@ namespace FedexOnlineServiceHelper
                             }
                             if (replyforLabel.CompletedShipmentDetail.MasterTrackingId != null)
                             {
+                                // The packages after this one are sent under the same master
+                                // tracking id, so they join this shipment.
+                                reqforLabel.RequestedShipment.MasterTrackingId = replyforLabel.CompletedShipmentDetail.MasterTrackingId;
                                 fedexOnlineItems.PackageDetails[i].MasterTrackingId = replyforLabel.CompletedShipmentDetail.MasterTrackingId.TrackingNumber;
                                 fedexOnlineItems.PackageDetails[i].MasterTrackingIdType = replyforLabel.CompletedShipmentDetail.MasterTrackingId.TrackingIdType.ToString();
                                 fedexOnlineItems.PackageDetails[i].MasterTrackingFormID = replyforLabel.CompletedShipmentDetail.MasterTrackingId.FormId;
@@ -488,9 +492,9 @@ namespace FedexOnlineServiceHelper
                 deleteRequest.Version = new ShipService.VersionId();
                 deleteRequest.TrackingId = new ShipService.TrackingId();
                 deleteRequest.TrackingId.TrackingIdTypeSpecified = true;
-                // The tracking id type is always GROUND, whatever service was used for the
-                // original shipment.
-                deleteRequest.TrackingId.TrackingIdType = ShipService.TrackingIdType.GROUND;
+                // Ground services track under GROUND and the others under FEDEX, the type that
+                // the ship reply gave the package.
+                deleteRequest.TrackingId.TrackingIdType = fedexOnlineItems.ServiceType != null && !fedexOnlineItems.ServiceType.Contains("GROUND") ? ShipService.TrackingIdType.FEDEX : ShipService.TrackingIdType.GROUND;
                 deleteRequest.TrackingId.TrackingNumber = trackingCode;
                 deleteRequest.DeletionControl = ShipService.DeletionControlType.DELETE_ALL_PACKAGES;
                 deleteRequest.DeletionControl = DeletionControlType.DELETE_ALL_PACKAGES;

@@ -77,7 +77,6 @@ namespace FedexOnlineServiceHelper.Tests
                 Assert.Matches("^[0-9]{12}$", package.TrackingNumber);
                 Assert.Equal("%PDF", File.ReadAllText(package.ShippinglabelPath).Substring(0, 4));
                 Assert.True(package.ShippingCharge > 0);
-                Assert.Equal(package.TrackingNumber, package.MasterTrackingId);
             }
         }
 
@@ -91,6 +90,7 @@ namespace FedexOnlineServiceHelper.Tests
             Assert.Equal(string.Empty, error);
             AssertShipped(items);
             Assert.All(items.PackageDetails, package => Assert.NotEmpty(package.DeliveryDate));
+            Assert.All(items.PackageDetails, package => Assert.Equal(items.PackageDetails[0].TrackingNumber, package.MasterTrackingId));
             Assert.Equal(new[] { "Ship-Request-Pack1", "Ship-Response-Pack1", "Ship-Request-Pack2", "Ship-Response-Pack2" }, log.Keys);
         }
 
@@ -103,6 +103,7 @@ namespace FedexOnlineServiceHelper.Tests
 
             Assert.Equal(string.Empty, error);
             AssertShipped(items);
+            Assert.All(items.PackageDetails, package => Assert.Equal(package.TrackingNumber, package.MasterTrackingId));
             Assert.Equal(new[] { "REST-Request-0", "REST-Response-0", "REST-Request-1", "REST-Response-1" }, log.Keys);
         }
 
@@ -134,6 +135,12 @@ namespace FedexOnlineServiceHelper.Tests
             Assert.False(service.VoidShipment(items, trackingNumber, ref error, ref log));
             Assert.StartsWith("ERROR:", error);
             Assert.Contains(trackingNumber, error);
+
+            items = Shipment();
+            items.ServiceType = "PRIORITY_OVERNIGHT";
+            service.GenerateLabel(items, ref log, ref error);
+
+            Assert.True(service.VoidShipment(items, items.PackageDetails[0].TrackingNumber, ref error, ref log));
         }
 
         [Fact]
@@ -161,14 +168,14 @@ namespace FedexOnlineServiceHelper.Tests
         public void AnErrorReplyFailsShippingAndRatingWithItsSeverityAndMessage()
         {
             FedexOnlineItemsModel items = Shipment();
-            items.PackageDetails[1].WeightLb = 0;
+            items.PackageDetails[0].WeightLb = 0;
 
             new FedexOnlineService().GenerateLabel(items, ref log, ref error);
 
             Assert.Equal(ShipStatus.Failed, items.ShipStatus);
             Assert.Equal("ERROR : Package 1 weight must be greater than 0.", error);
-            Assert.NotNull(items.PackageDetails[0].TrackingNumber);
-            Assert.Null(items.PackageDetails[1].TrackingNumber);
+            Assert.Null(items.PackageDetails[0].TrackingNumber);
+            Assert.NotNull(items.PackageDetails[1].TrackingNumber);
 
             items = Shipment();
             items.PackageDetails[1].WeightLb = 0;

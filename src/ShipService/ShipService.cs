@@ -124,6 +124,7 @@ namespace FedexOnlineServiceHelper.ShipService
         public LabelSpecification LabelSpecification { get; set; }
         [XmlElement]
         public RateRequestType[] RateRequestTypes { get; set; }
+        public TrackingId MasterTrackingId { get; set; }
         public string PackageCount { get; set; }
         [XmlElement]
         public RequestedPackageLineItem[] RequestedPackageLineItems { get; set; }

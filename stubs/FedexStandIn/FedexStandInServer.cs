@@ -112,6 +112,14 @@ namespace FedexStandIn
                 : requested == null ? null
                 : Mistake(Value(requested, "Recipient/Address/PostalCode"), Value(requested, "Recipient/Address/CountryCode"), parcels);
             string account = Value(request, "ClientDetail/AccountNumber");
+            // A later package of a multiple-piece shipment names the master tracking number that
+            // the first package's reply gave; without one, the package starts a shipment of its own.
+            string master = Value(requested, "MasterTrackingId/TrackingNumber");
+            Shipment head = null;
+            lock (shipments)
+                shipments.TryGetValue(master ?? "", out head);
+            if (mistake == null && master != null && (head == null || head.Account != account))
+                mistake = "Master tracking number " + master + " was not found for this account.";
 
             if (mistake == null && kind == "ProcessShipmentRequest")
             {
@@ -120,12 +128,13 @@ namespace FedexStandIn
                 XElement address = Find(requested, "Recipient/Address");
                 List<string> lines = address.Elements(ns + "StreetLines").Select(line => line.Value).Where(line => line != "").ToList();
                 lines.Add(string.Join(" ", Value(address, "City"), Value(address, "StateOrProvinceCode"), to, Value(address, "CountryCode")));
-                List<Shipment> made = Ship(account, service, from, to, Value(requested, "Recipient/Contact/PersonName"), lines, parcels);
+                List<Shipment> made = Ship(account, service, from, to, Value(requested, "Recipient/Contact/PersonName"), lines, parcels, master);
+                head = head ?? made[0];
                 int zone = Zone(from, to);
                 DateTime delivery = DateTime.Today.AddDays(zone - 1);
-                Func<Shipment, object[]> trackingId = s => new object[] { E("TrackingIdType", service == "FEDEX_GROUND" ? "GROUND" : "FEDEX"), E("TrackingNumber", s.TrackingNumber) };
+                Func<Shipment, object[]> trackingId = s => new object[] { E("TrackingIdType", s.TrackingIdType), E("TrackingNumber", s.TrackingNumber) };
                 reply.Add(E("HighestSeverity", "SUCCESS"), E("CompletedShipmentDetail",
-                    E("MasterTrackingId", trackingId(made[0]), E("FormId", made[0].TrackingNumber.Substring(8))),
+                    E("MasterTrackingId", trackingId(head), E("FormId", head.TrackingNumber.Substring(8))),
                     E("OperationalDetail",
                         E("OriginLocationNumber", Prefix(from).ToString("D3")),
                         E("DestinationLocationNumber", Prefix(to).ToString("D3")),
@@ -144,16 +153,17 @@ namespace FedexStandIn
             }
             else if (mistake == null && kind == "DeleteShipmentRequest")
             {
-                string number = Value(request, "TrackingId/TrackingNumber");
+                string number = Value(request, "TrackingId/TrackingNumber"), type = Value(request, "TrackingId/TrackingIdType");
                 lock (shipments)
                 {
                     Shipment shipment;
-                    if (!shipments.TryGetValue(number ?? "", out shipment) || shipment.Account != account)
+                    if (!shipments.TryGetValue(number ?? "", out shipment) || shipment.Account != account || (type != null && type != shipment.TrackingIdType))
                         mistake = "Tracking number " + number + " was not found for this account.";
                     else if (shipment.Closed)
                         mistake = "Tracking number " + number + " is already closed and cannot be deleted.";
                     else
-                        shipments.Remove(number);
+                        foreach (Shipment piece in shipments.Values.Where(s => s.Master == shipment.Master).ToList())
+                            shipments.Remove(piece.TrackingNumber);
                 }
                 if (mistake == null)
                     reply.Add(E("HighestSeverity", "SUCCESS"));
@@ -260,21 +270,23 @@ namespace FedexStandIn
         }
 
         /// <summary>
-        /// Makes one shipment with its own tracking number, charge and label for each package.
+        /// Makes one package with its own tracking number, charge and label for each parcel, under
+        /// the master tracking number given or else under the first new package's.
         /// </summary>
-        List<Shipment> Ship(string account, string service, string fromPostalCode, string toPostalCode, string recipient, List<string> addressLines, List<Parcel> parcels)
+        List<Shipment> Ship(string account, string service, string fromPostalCode, string toPostalCode, string recipient, List<string> addressLines, List<Parcel> parcels, string master = null)
         {
             int zone = Zone(fromPostalCode, toPostalCode);
             List<Shipment> made = parcels.Select(parcel =>
             {
                 string number = Interlocked.Increment(ref lastTrackingNumber).ToString();
+                master = master ?? number;
                 List<string> label = new List<string> { service, "TRACKING #: " + number, "", "SHIP TO: " + recipient };
                 label.AddRange(addressLines);
                 label.Add("");
                 label.Add("WEIGHT: " + parcel.Weight.ToString(CultureInfo.InvariantCulture) + " LB");
                 return new Shipment
                 {
-                    TrackingNumber = number, Account = account, Service = service, Recipient = recipient,
+                    TrackingNumber = number, Master = master, Account = account, Service = service, Recipient = recipient,
                     Weight = parcel.Weight, Charge = Charge(parcel, zone), Made = DateTime.Now, Label = Pdf(label)
                 };
             }).ToList();
@@ -361,11 +373,12 @@ namespace FedexStandIn
 
         class Shipment
         {
-            public string TrackingNumber, Account, Service, Recipient;
+            public string TrackingNumber, Master, Account, Service, Recipient;
             public decimal Weight, Charge;
             public DateTime Made;
             public bool Closed;
             public byte[] Label;
+            public string TrackingIdType => (Service ?? "").Contains("GROUND") ? "GROUND" : "FEDEX";
         }
     }
 }
