@@ -290,7 +290,7 @@ namespace FedexOnlineServiceHelper
                         fedexOnlineItems.ShipStatus = ShipStatus.Failed;
                         // Assumes at least one notification; an empty array throws here and the
                         // outer catch keeps only that exception's message.
-                        fedexErrorMessage = Convert.ToString(reply.HighestSeverity) + " : " + Convert.ToString(reply.Notifications[0].Message);
+                        fedexErrorMessage = Convert.ToString(reply.HighestSeverity) + " : " + reply.Notifications[0].Message;
                       
                     }
 
@@ -302,7 +302,7 @@ namespace FedexOnlineServiceHelper
             {
                 // The outer catch does not change ShipStatus, so it keeps whatever the last
                 // finished package set.
-                fedexErrorMessage = Convert.ToString(exp.Message);
+                fedexErrorMessage = exp.Message;
             }
             return shippingCharges;
         }

@@ -319,11 +319,11 @@ namespace FedexOnlineServiceHelper
                                         {
                                             if (replyforLabel.CompletedShipmentDetail.ShipmentRating.ShipmentRateDetails[0].TotalNetCharge != null)
                                             {
-                                                // The amount is converted to a string first so that
-                                                // a missing value is skipped rather than converted.
+                                                // The amount is a decimal, so this string check
+                                                // never skips it.
                                                 if (!string.IsNullOrEmpty(Convert.ToString(replyforLabel.CompletedShipmentDetail.ShipmentRating.ShipmentRateDetails[0].TotalNetCharge.Amount)))
                                                 {
-                                                    TotalCharge = Convert.ToDecimal(replyforLabel.CompletedShipmentDetail.ShipmentRating.ShipmentRateDetails[0].TotalNetCharge.Amount);
+                                                    TotalCharge = replyforLabel.CompletedShipmentDetail.ShipmentRating.ShipmentRateDetails[0].TotalNetCharge.Amount;
                                                 }
                                             }
                                         }
@@ -356,7 +356,7 @@ namespace FedexOnlineServiceHelper
                         fedexOnlineItems.ShipStatus = ShipStatus.Failed;
                         // Only the first notification's message is reported. The earlier catch-all
                         // handler covers a reply that has no notifications.
-                        fedexErrorMessage = Convert.ToString(replyforLabel.HighestSeverity) + " : " + Convert.ToString((replyforLabel.Notifications[0].Message));
+                        fedexErrorMessage = Convert.ToString(replyforLabel.HighestSeverity) + " : " + replyforLabel.Notifications[0].Message;
                     }
                 }
                 #endregion
@@ -366,7 +366,7 @@ namespace FedexOnlineServiceHelper
             {
                 // Any exception, including a failed service call, ends processing of the remaining
                 // packages. Packages already shipped keep the data recorded for them.
-                fedexErrorMessage = Convert.ToString(exception.Message);
+                fedexErrorMessage = exception.Message;
             }
         }
 
