@@ -443,10 +443,9 @@ namespace FedexOnlineServiceHelper
                     {
                         byte[] closeFormResponse = file.File;
                         string contString = System.Text.Encoding.ASCII.GetString(closeFormResponse);
-                        string fileName = file.FileName + ".txt";
                         item.CloserAvailable = true;
                         // The saved path comes from the file name helper, with a "txt" extension.
-                        fileName = FileUtility.GenerateLabelFileName(file.FileName, "txt");
+                        string fileName = FileUtility.GenerateLabelFileName(file.FileName, "txt");
                         item.CloserFormPath = fileName;
                         // CloserAvailable and CloserFormPath are already set before the write, so
                         // a failed write only shows up in errmsg.
@@ -497,7 +496,6 @@ namespace FedexOnlineServiceHelper
                 deleteRequest.TrackingId.TrackingIdType = fedexOnlineItems.ServiceType != null && !fedexOnlineItems.ServiceType.Contains("GROUND") ? ShipService.TrackingIdType.FEDEX : ShipService.TrackingIdType.GROUND;
                 deleteRequest.TrackingId.TrackingNumber = trackingCode;
                 deleteRequest.DeletionControl = ShipService.DeletionControlType.DELETE_ALL_PACKAGES;
-                deleteRequest.DeletionControl = DeletionControlType.DELETE_ALL_PACKAGES;
                 // Outside PRODUCTION the client keeps its default URL.
                 if (fedexOnlineItems.AppMode == AppMode.PRODUCTION)
                 {
