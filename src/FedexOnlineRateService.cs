@@ -28,8 +28,8 @@ namespace FedexOnlineServiceHelper
                 {
                     xmlSerializer.Serialize(memoryStream, classObject);
                     memoryStream.Position = 0;
-                    // Loading into XmlDocument and reading InnerXml drops the XML declaration and
-                    // byte-order mark that the serializer writes to the stream.
+                    // Loading into XmlDocument and reading InnerXml drops the byte-order mark that
+                    // the serializer writes to the stream; the XML declaration stays.
                     xmlDoc.Load(memoryStream);
                     XmlizedString = xmlDoc.InnerXml;
                 }
