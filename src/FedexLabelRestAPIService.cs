@@ -208,10 +208,10 @@ namespace FedexOnlineServiceHelper
                                 // tracking number yields a name from OrderRef alone.
                                 string labelFileName = FileUtility.GenerateLabelFileName(fedexOnlineItems.OrderRef + trackingNumber, "PDF");
                                 string message = "";
-                                bool isFileOverwritten = FileUtility.MakeNewFile(labelFileName, decodedBytes, ref message);
+                                bool isFileWritten = FileUtility.MakeNewFile(labelFileName, decodedBytes, ref message);
                                 // The path and format are recorded only when the file write
                                 // reports success; on failure the message text is discarded.
-                                if (isFileOverwritten)
+                                if (isFileWritten)
                                 {
                                     fedexOnlineItems.PackageDetails[i].ShippinglabelPath = labelFileName;
                                     fedexOnlineItems.PackageDetails[i].ShippinglabelFormat = "PDF";

@@ -279,10 +279,10 @@ namespace FedexOnlineServiceHelper
                                 // The label image comes from the first part of the first package's
                                 // label. If there are no parts, it stays null and no file is
                                 // written.
-                                byte[] labelzipResponse = completePackages?.FirstOrDefault().Label.Parts?.FirstOrDefault().Image;
+                                byte[] labelResponse = completePackages?.FirstOrDefault().Label.Parts?.FirstOrDefault().Image;
                                 //generates label  
                                 fedexOnlineItems.PackageDetails[i].ShippinglabelFormat = completePackages != null ? completePackages.FirstOrDefault().Label.ImageType.ToString() : null;
-                                if (labelzipResponse != null && labelzipResponse.Length > 0)                       // for generating  Label
+                                if (labelResponse != null && labelResponse.Length > 0)                       // for generating  Label
                                 {
                                     // The file name combines the order reference with the tracking
                                     // number. For example, order "A1" and tracking number "7700"
@@ -294,7 +294,7 @@ namespace FedexOnlineServiceHelper
                                     if(!File.Exists(labelFileName))
                                     {
                                         string errMessage = string.Empty;
-                                        if (FileUtility.MakeNewFile(labelFileName, labelzipResponse, ref errMessage))
+                                        if (FileUtility.MakeNewFile(labelFileName, labelResponse, ref errMessage))
                                         {
                                             fedexOnlineItems.PackageDetails[i].ShippinglabelPath = labelFileName;
                                         }
